@@ -7,7 +7,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using RepoFileExporter;
 using RepoFileExporter.dataStructures;
 using Xunit;
 

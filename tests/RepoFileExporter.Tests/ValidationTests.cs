@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using RepoFileExporter;
 using RepoFileExporter.dataStructures;
 using Xunit;
 
