@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using RepoFileExporter.dataStructures;
 using System.IO;
@@ -110,7 +111,7 @@ namespace RepoFileExporter
             Type t = currVal.GetType();
             if (t == typeof(Double) || t == typeof(float))
             {
-                return String.Format("{0:0.000}", currVal);
+                return String.Format(CultureInfo.InvariantCulture, "{0:0.000}", currVal);
             }
             else
             {
@@ -248,18 +249,18 @@ namespace RepoFileExporter
                 outfile.Write("newmtl mat" + mat.materialId + "\n");
 
                 string diffString = spacing + "Kd";
-                for (int i = 0; i < 3; i++) { diffString += " " + mat.diffuse[i]; }
+                for (int i = 0; i < 3; i++) { diffString += " " + mat.diffuse[i].ToString(CultureInfo.InvariantCulture); }
                 outfile.Write(diffString + "\n");
 
                 if (mat.specular != null)
                 {
                     string specString = spacing + "Ks";
-                    for (int i = 0; i < 3; i++) { specString += " " + mat.specular[i]; }
+                    for (int i = 0; i < 3; i++) { specString += " " + mat.specular[i].ToString(CultureInfo.InvariantCulture); }
                     outfile.Write(specString + "\n");
                 }
 
-                outfile.Write(spacing + "Ns " + mat.shininess * 1000 + "\n");
-                outfile.Write(spacing + "d " + (1.0 - mat.transparency) + "\n");
+                outfile.Write(spacing + "Ns " + (mat.shininess * 1000).ToString(CultureInfo.InvariantCulture) + "\n");
+                outfile.Write(spacing + "d " + (1.0 - mat.transparency).ToString(CultureInfo.InvariantCulture) + "\n");
                 outfile.Write(spacing + "illum 4\n");
 
                 if (mat.textureId >= 0)
@@ -335,7 +336,7 @@ namespace RepoFileExporter
                     // Export to the Repo world coordinate system
                     mesh = OBJMathFuncs.TransformBy(mesh, MathFuncs.userToRepoTransform);
 
-                    string name = node.Name;
+                    string name = node.Name?.Replace(" ", "_");
 
                     GetHeirarchicalName(node, ref name);
 

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using RepoFileExporter.dataStructures;
 using Xunit;
@@ -21,6 +23,7 @@ namespace RepoFileExporter.Tests
         private static readonly List<float> normals = new List<float>() { 0, 0, 1, 0, 0, 1, 0, 0, 1 };
         private static readonly List<float> uv = new List<float>() { 0, 0, 1, 0, 0, 1 };
         private static readonly List<double> translation = new List<double>() { 1, 0, 0, 5, 0, 1, 0, 6, 0, 0, 1, 7, 0, 0, 0, 1 };
+        private static readonly List<double> quarterTurnAboutZ = new List<double>() { 0, -1, 0, 0, 1, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
 
         public ExportTests()
         {
@@ -39,7 +42,7 @@ namespace RepoFileExporter.Tests
             byte[] imageBytes = { 7, 1, 2, 3, 4 };
             int texture = exporter.AddTexture("wall.png", imageBytes, 2, 3);
             int material = exporter.AddMaterial(new List<float>() { 0.5f, 0.25f, 1, 1 }, textureId: texture);
-            int root = exporter.AddNode("root");
+            int root = exporter.AddNode("root", transformation: translation);
             var metadata = new Dictionary<string, RepoVariant>()
             {
                 { "Area", RepoVariant.Double(12.5) }, { "Level", RepoVariant.Int(3) },
@@ -69,7 +72,8 @@ namespace RepoFileExporter.Tests
                 offset += sizes[i + 1] + 1;
             }
 
-            Assert.Equal(new double[] { 1, 0, 0, 0, 0, 0, 1, 0, 0, -1, 0, 0, 0, 0, 0, 1 }, nodes[0]["transformation"].ToObject<double[]>());
+            // the root's own transformation first, then Z-up to Y-up
+            Assert.Equal(new double[] { 1, 0, 0, 5, 0, 0, 1, 7, 0, -1, 0, -6, 0, 0, 0, 1 }, nodes[0]["transformation"].ToObject<double[]>());
             Assert.Null(nodes[0]["parent"]);
             Assert.Equal(translation, nodes[1]["transformation"].ToObject<List<double>>());
             Assert.Equal(new[] { 0, 1, 1, 1 }, nodes.Skip(1).Select(n => (int)n["parent"]));
@@ -96,26 +100,37 @@ namespace RepoFileExporter.Tests
             File.WriteAllBytes(texturePath, new byte[] { 7, 1, 2 });
             var exporter = new OBJDataExporter();
             int texture = exporter.AddTexture(texturePath, new byte[] { 7, 1, 2 }, 1, 1);
-            int material = exporter.AddMaterial(new List<float>() { 1, 1, 1, 1 }, textureId: texture);
-            int root = exporter.AddNode("site plan");
+            int material = exporter.AddMaterial(new List<float>() { 0.5f, 1, 1, 1 }, textureId: texture);
+            int root = exporter.AddNode("site plan", transformation: quarterTurnAboutZ);
             int child = exporter.AddNode("basic wall", root, translation);
             exporter.AddNode("first", child, geometry: Geometry.CreateTriangulatedGeometry(vertices, triangle, normals, null, material));
-            exporter.AddNode("second", child, geometry: Geometry.CreateTriangulatedGeometry(vertices, triangle, normals, uv, material));
+            exporter.AddNode("second face", child, geometry: Geometry.CreateTriangulatedGeometry(vertices, triangle, normals, uv, material));
             exporter.AddNode("outline", child, geometry: Geometry.CreateLineGeometry(vertices, new List<uint>() { 0, 1 }, material));
 
-            exporter.ExportToFile(Path.Combine(dir, "model.obj"));
+            // on a machine whose culture writes decimal commas
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                exporter.ExportToFile(Path.Combine(dir, "model.obj"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             string outDir = Path.Combine(dir, "model");
             string[] obj = File.ReadAllLines(Path.Combine(outDir, "model.obj"));
             string[] mtl = File.ReadAllLines(Path.Combine(outDir, "model_mat.mtl"));
             Assert.Equal("mtllib model_mat.mtl", obj[0]);
-            // (1, 0, 0) moved by the parent's (5, 6, 7), then Z-up to Y-up
-            Assert.Equal("v 6.000 7.000 -6.000", obj[Array.IndexOf(obj, "v 5.000 7.000 -6.000") + 1]);
-            Assert.Contains("g site_plan.basic_wall.second", obj);
+            // (1, 0, 0) moved by the parent's (5, 6, 7), turned by the root about Z to (-6, 6, 7), then Z-up to Y-up
+            Assert.Equal("v -6.000 7.000 -6.000", obj[Array.IndexOf(obj, "v -6.000 7.000 -5.000") + 1]);
+            Assert.Contains("g site_plan.basic_wall.second_face", obj);
             Assert.Contains("usemtl mat" + material, obj);
             Assert.Contains("f 4/1/4 5/2/5 6/3/6 ", obj);
             Assert.Contains("l 7// 8// ", obj);
             Assert.Contains("newmtl mat" + material, mtl);
+            Assert.Contains("    Kd 0.5 1 1", mtl);
             Assert.Contains("    map_Kd wall.png", mtl);
             Assert.Equal(new byte[] { 7, 1, 2 }, File.ReadAllBytes(Path.Combine(outDir, "wall.png")));
         }
@@ -137,6 +152,7 @@ namespace RepoFileExporter.Tests
             var bim = new BimFile(Path.Combine(dir, "model.bim"));
             var texture = bim.json["textures"][0];
 
+            Assert.Equal(new double[] { 1, 0, 0, 0, 0, 0, 1, 0, 0, -1, 0, 0, 0, 0, 0, 1 }, bim.json["nodes"][0]["transformation"].ToObject<double[]>());
             Assert.Equal("red.png", (string)texture["filename"]);
             Assert.Equal(3, (int)texture["width"]);
             Assert.Equal(2, (int)texture["height"]);

@@ -12,7 +12,7 @@ namespace RepoFileExporter.utility
         // From the user's Z-up coordinates to the Repo world's Y-up ones: (x, y, z) -> (x, z, -y)
         internal static readonly List<double> userToRepoTransform = new List<double>() { 1, 0, 0, 0, 0, 0, 1, 0, 0, -1, 0, 0, 0, 0, 0, 1 };
 
-        // Returns the product a x b
+        // Returns the transformation that applies a, then b: the product b x a
         internal static List<double> MatMult(List<double> a, List<double> b)
         {
             List<double> result = new List<double>();
@@ -23,7 +23,7 @@ namespace RepoFileExporter.utility
                     double sum = 0;
                     for (int k = 0; k < 4; k++)
                     {
-                        sum += a[row * 4 + k] * b[k * 4 + col];
+                        sum += b[row * 4 + k] * a[k * 4 + col];
                     }
                     result.Add(sum);
                 }
