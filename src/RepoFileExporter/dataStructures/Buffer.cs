@@ -35,18 +35,17 @@ namespace RepoFileExporter.dataStructures
 
         internal GeometryRecord AddGeometryToBuffer(Geometry geometry)
         {
-            GeometryRecord geometryRecord;
-            geometryRecord = new GeometryRecord();
+            GeometryRecord geometryRecord = new GeometryRecord();
             geometryRecord.nIndices = geometry.indices.Count;
             geometryRecord.nVertices = geometry.vertices.Count / 3;
-            geometryRecord.vertexOffsets = this.AddToBuffer(geometry.vertices, 8); 
-            geometryRecord.triangleOffsets = this.AddToBuffer(geometry.indices, 4);
+            geometryRecord.vertexOffsets = this.AddToBuffer(geometry.vertices, sizeof(double));
+            geometryRecord.triangleOffsets = this.AddToBuffer(geometry.indices, sizeof(uint));
             geometryRecord.normalOffsets = (geometry.vertNormals == null || geometry.vertNormals.Count <= 0)
                 ? null
-                : this.AddToBuffer(geometry.vertNormals, 4);
+                : this.AddToBuffer(geometry.vertNormals, sizeof(float));
             geometryRecord.uvOffsets = (geometry.uv == null || geometry.uv.Count <= 0)
                 ? null
-                : this.AddToBuffer(geometry.uv, 4);
+                : this.AddToBuffer(geometry.uv, sizeof(float));
 
             geometryRecord.materialID = geometry.materialID;
             geometryRecord.primitive = geometry.primitive;
