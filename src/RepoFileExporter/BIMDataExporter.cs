@@ -35,7 +35,7 @@ namespace RepoFileExporter
             {
                 byte[] buffer = new byte[1024];
                 int numBytes;
-                while ((numBytes = fileStream.Read(buffer, 0, 1024)) > 0)
+                while ((numBytes = fileStream.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     outputStream.Write(buffer, 0, numBytes);
                     bytesCopied += numBytes;
@@ -167,7 +167,7 @@ namespace RepoFileExporter
                 node.WriteNode(writer, geomEntry);
 
                 int currLength = sb.Length;
-                sizes.Add((currLength - prevLength));
+                sizes.Add(currLength - prevLength);
                 prevLength = currLength + 1; // + 1 to account for the comma separating each entry
             }
             writer.WriteArrayEnd();
