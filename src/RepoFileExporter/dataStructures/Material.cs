@@ -42,10 +42,10 @@ namespace RepoFileExporter.dataStructures
             JsonHelper.WriteArray(writer, this.emissive != null ? this.emissive : new List<float>() { 0, 0, 0, 0 });
             
             writer.WritePropertyName(LABEL_TRANSPARENCY);
-            writer.Write((double)this.transparency);
+            writer.Write(this.transparency);
 
             writer.WritePropertyName(LABEL_SHININESS);
-            writer.Write((double)this.shininess);
+            writer.Write(this.shininess);
 
             if (this.lineWeight >= 0)
             {

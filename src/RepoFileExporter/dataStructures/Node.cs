@@ -48,21 +48,17 @@ namespace RepoFileExporter.dataStructures
                     {
                         writer.WritePropertyName(meta.Value.KeyPrefix() + meta.Key);
                         RepoVariant val = meta.Value;
-                        if (val is RepoInt)
+                        if (val is RepoInt repoInt)
                         {
-                            RepoInt repoInt = (RepoInt)val;
                             writer.Write(repoInt.value);
-                        } else if (val is RepoString)
+                        } else if (val is RepoString repoString)
                         {
-                            RepoString repoString = (RepoString)val;
                             writer.Write(repoString.value);
-                        } else if (val is RepoDouble)
+                        } else if (val is RepoDouble repoDouble)
                         {
-                            RepoDouble repoDouble = (RepoDouble)val;
                             writer.Write(repoDouble.value);
-                        } else if (val is RepoBool)
+                        } else if (val is RepoBool repoBool)
                         {
-                            RepoBool repoBool = (RepoBool)val;
                             writer.Write(repoBool.value);
                         }
                         

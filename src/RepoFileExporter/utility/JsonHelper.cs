@@ -35,7 +35,7 @@ namespace RepoFileExporter.utility
             writer.WriteArrayStart();
             foreach (float el in array)
             {
-                writer.Write((double)el);
+                writer.Write(el);
             }
             writer.WriteArrayEnd();
         }
